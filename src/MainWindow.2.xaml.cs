@@ -869,17 +869,21 @@ namespace AppV_DefConGroups
             if (_AvailableCgFiles.Count() > 0) { step = 100 / _AvailableCgFiles.Count(); }
 
             // Marks every member with its own version string and whether it matches the newest
-            // version in the package list. A group gets the up-to-date image only when every
-            // member matches.
+            // version in the package list. A member whose version is not in the list (such as
+            // "*") is passed over and keeps IsLatest true. A group gets the up-to-date image only
+            // when every member matches.
             foreach (CGFile Item in _AvailableCgFiles)
             {
                 bool isLatest = true;
                 foreach (CGItem x in Item.Packages)
                 {
                     AvailableItem aItem = FindThisPackageVersion(x.PackageId, x.VersionId);
-                    x.Version = aItem.PackageVersion;
-                    AvailableItem newItem = FindNewestPackageVersion(x.PackageId);
-                    if (newItem.PackageVersion.Equals(x.Version)) { x.IsLatest = true; } else { x.IsLatest = false; isLatest = false; }
+                    if (aItem != null)
+                    {
+                        x.Version = aItem.PackageVersion;
+                        AvailableItem newItem = FindNewestPackageVersion(x.PackageId);
+                        if (newItem.PackageVersion.Equals(x.Version)) { x.IsLatest = true; } else { x.IsLatest = false; isLatest = false; }
+                    }
                 }
 
                 if (isLatest) { Item.LatestImage = ImageUpToDate; } else { Item.LatestImage = ImageUpdateAvail; }
