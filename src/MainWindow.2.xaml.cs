@@ -70,10 +70,9 @@ namespace AppV_DefConGroups
                         switch (reader.NodeType)
                         {
                             case XmlNodeType.Element:
-                                // Element names are matched case-insensitively against the full
-                                // reader name, so a prefixed element name would not match these
-                                // cases.
-                                switch (reader.Name.ToUpper())
+                                // Element names are matched case-insensitively against the local
+                                // name, so a prefixed element name (appv:Package) matches too.
+                                switch (reader.LocalName.ToUpper())
                                 {
                                     case "APPCONNECTIONGROUP":
                                         try { Temp_CGFile.AppConnectionGroupId = reader.GetAttribute("AppConnectionGroupId"); } catch { }
@@ -543,8 +542,8 @@ namespace AppV_DefConGroups
             GetAllInBackground();
         }
         /// <summary>
-        /// Starts a new, empty group with a fresh group id and the default priority. The move,
-        /// remove and update buttons are off until a member is selected.
+        /// Starts a new, empty group with a fresh group id and the default priority, with every
+        /// package addable. The move, remove and update buttons are off until a member is selected.
         /// </summary>
         private void StartNew()
         {
@@ -563,6 +562,8 @@ namespace AppV_DefConGroups
             ButtonDown.IsEnabled = false;
 
             GroupGuid = NewGuidString();
+
+            foreach (AvailableItem Item in AvailableCollection) { Item.IsAvailable = true; }
         }
 
         #region Registry
@@ -632,7 +633,7 @@ namespace AppV_DefConGroups
         /// <summary>
         /// Opens the key for writing, creating up to two missing trailing levels under an existing
         /// parent. For a key path ending "A\B\C", it creates B under A and then C under B when A
-        /// exists. Returns null when the parent is missing too.
+        /// exists. When A is missing too, every missing level of the path is created.
         /// </summary>
         private Microsoft.Win32.RegistryKey MakeRegKey(string skey)
         {
@@ -656,7 +657,7 @@ namespace AppV_DefConGroups
 
                     Microsoft.Win32.RegistryKey test3Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(skey.Substring(0, j), true);
 
-                    if (test3Key == null) { return null; }
+                    if (test3Key == null) { return Microsoft.Win32.Registry.LocalMachine.CreateSubKey(skey); }
                     temp3 = skey.Substring(j + 1, k - j - 1);
                     test2Key = test3Key.CreateSubKey(skey.Substring(j + 1, k - j - 1));
                     test3Key.Close();
@@ -931,6 +932,8 @@ namespace AppV_DefConGroups
                 catch
                 {
                 }
+                // Tried once: later rescans (after Save, Delete or Settings) leave the editor alone.
+                CommandLineFileArgument = "";
             }
 
         }
@@ -1219,9 +1222,10 @@ namespace AppV_DefConGroups
                 int cnt = 0;
                 foreach (AvailableItem Item2 in _AvailableCollection)
                 {
-                    // Only the first available entry with this package id is made addable again.
-                    // Add is re-enabled only if that entry is the one currently selected.
-                    if (Item2.PackageId.Equals(Item1.PackageId)) { Item2.IsAvailable = true; if (cnt == L_AvailList.SelectedIndex) { ButtonAdd.IsEnabled = true; ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)BlackBrush; } break; }
+                    // The member's own entry (same package id and version id; the first entry of
+                    // the package for a "*" member) is made addable again. Add is re-enabled only
+                    // if that entry is the one currently selected.
+                    if (Item2.PackageId.Equals(Item1.PackageId) && (Item1.PackageVersionId.Equals("*") || Item2.PackageVersionId.Equals(Item1.PackageVersionId))) { Item2.IsAvailable = true; if (cnt == L_AvailList.SelectedIndex) { ButtonAdd.IsEnabled = true; ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)BlackBrush; } break; }
                     cnt = cnt + 1;
                 }
                 _CurrentCollection = tempCollection;
@@ -1293,15 +1297,13 @@ namespace AppV_DefConGroups
         }
 
         /// <summary>
-        /// StartNew clears the member list first. Then every package is made addable again, and
-        /// only the members found in the package list are marked unavailable and added. Members
+        /// StartNew clears the member list and makes every package addable again first. Then only
+        /// the members found in the package list are marked unavailable and added. Members
         /// missing from the package list are dropped.
         /// </summary>
         private void PopulateThisCg(CGFile cg)
         {
             StartNew();
-
-            foreach (AvailableItem Item in AvailableCollection) { Item.IsAvailable = true; }
 
             FileName.Text = cg.DisplayName;
             RememberedFileOpenName = FileName.Text;
@@ -1327,9 +1329,10 @@ namespace AppV_DefConGroups
                     else
                     {
                         AvailableItem newestItem = FindNewestPackageVersion(Item.PackageId);
-                        // An update is flagged only when a recorded version exists and differs
-                        // from the newest one. Such members are written with IsOptional false.
-                        if (newestItem != null && Item.Version != null && !newestItem.PackageVersion.Equals(Item.Version))
+                        // An update is flagged when the member's version, taken from the entry
+                        // found, differs from the newest one, so an opened file is marked as Edit
+                        // marks it. Such members are written with IsOptional false.
+                        if (newestItem != null && tVersion != null && !newestItem.PackageVersion.Equals(tVersion))
                         {
                             TempItem = new CurrentItem(_CurrentCollection.Count, Item.DisplayName, Item.PackageId, Item.VersionId, tVersion, icon, false, ImageUpdateAvail, false);
                         }
