@@ -53,7 +53,7 @@ namespace AppV_DefConGroups
         /// <summary>
         /// Returns a CGFile holding whatever was parsed before any error. It is null only if
         /// XmlReader.Create itself failed, and callers that set FullPathName on the result then
-        /// throw.
+        /// throw. The stream is closed when the reader is.
         /// </summary>
         private CGFile ReadXML(Stream filestream)
         {
@@ -61,7 +61,7 @@ namespace AppV_DefConGroups
 
             try
             {
-                using (XmlReader reader = XmlReader.Create(filestream))
+                using (XmlReader reader = XmlReader.Create(filestream, new XmlReaderSettings { CloseInput = true }))
                 {
                     Temp_CGFile = new CGFile();
 
@@ -123,12 +123,13 @@ namespace AppV_DefConGroups
             if (!folder.EndsWith(@"\")) { _folder += @"\"; }
             _folder = _folder + filename + "." + R_EXT;
 
+            XmlTextWriter textWriter = null;
             try
             {
-                XmlTextWriter textWriter = new XmlTextWriter(_folder, null);
+                textWriter = new XmlTextWriter(_folder, null);
 
                 textWriter.WriteStartDocument();
-                textWriter.WriteStartElement("AppConnectionGroup", "appv");
+                textWriter.WriteStartElement("AppConnectionGroup", "http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup");
                 textWriter.WriteAttributeString("xmlns", "http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup");
                 textWriter.WriteAttributeString("xmlns:appv", "http://schemas.microsoft.com/appv/2014/virtualapplicationconnectiongroup");
                 textWriter.WriteAttributeString(" IgnorableNamespaces", "");
@@ -137,10 +138,11 @@ namespace AppV_DefConGroups
                 textWriter.WriteAttributeString("VersionId", VersionID);
                 textWriter.WriteAttributeString("Priority", prio.ToString());
 
-                textWriter.WriteStartElement("Packages", "appv");
+                // Packages and Package take the default namespace declared on the root.
+                textWriter.WriteStartElement("Packages");
                 foreach (CurrentItem Item in CurList)
                 {
-                    textWriter.WriteStartElement("Package", "appv");
+                    textWriter.WriteStartElement("Package");
                     textWriter.WriteAttributeString("DisplayName", Item.PackageName);
                     textWriter.WriteAttributeString("PackageId", Item.PackageId);
                     textWriter.WriteAttributeString("VersionId", Item.PackageVersionId);
@@ -155,7 +157,7 @@ namespace AppV_DefConGroups
 
                 textWriter.Close();
             }
-            catch { }
+            catch { if (textWriter != null) { textWriter.Close(); } throw; }
         }
 
         private bool GenerateAvailableCgFileList(ObservableCollection<CGFile> coll, string UNC_basepath, BackgroundWorker worker, double min, double max)
@@ -515,7 +517,7 @@ namespace AppV_DefConGroups
         private string sBase = @"Software\LorroTia\AppV_DefConGroups\Configuration";
         private string sBaseOn64 = @"Software\Wow6432Node\LorroTia\AppV_DefConGroups\Configuration";
 
-        public ManualResetEvent[] RemediationWaitFors = new ManualResetEvent[2];
+        public ManualResetEvent[] RemediationWaitFors = { new ManualResetEvent(false), new ManualResetEvent(false) };
 
         public ObservableCollection<AvailableItem> T_AvailableCollection = new ObservableCollection<AvailableItem>();
         public ObservableCollection<CGFile> T_AvailableCgFiles = new ObservableCollection<CGFile>();
@@ -597,7 +599,7 @@ namespace AppV_DefConGroups
                         if (R_EXT.StartsWith(".")) { R_EXT = R_EXT.Substring(1); }
                         if (R_EXT.Length == 0) { R_EXT = "AppG"; }
                     }
-                    catch { R_UNC = "AppG"; }
+                    catch { R_EXT = "AppG"; }
 
                     try
                     {
@@ -607,6 +609,7 @@ namespace AppV_DefConGroups
                         if (R_DEFAULT_PRIO < 0) { R_DEFAULT_PRIO = 10; }
                     }
                     catch { R_DEFAULT_PRIO = 10; }
+                    regKey.Close();
                 }
             }
             catch { }
@@ -626,6 +629,7 @@ namespace AppV_DefConGroups
                     try { regKey.SetValue("ContentUNC", R_UNC); } catch { }
                     try { regKey.SetValue("FileExtension", R_EXT); } catch { }
                     try { regKey.SetValue("DefaultPriority", R_DEFAULT_PRIO); } catch { }
+                    regKey.Close();
                 }
             }
             catch { }
@@ -695,14 +699,15 @@ namespace AppV_DefConGroups
         #region Background Operations
 
         /// <summary>
-        /// Both events are recreated unsignalled before the two scans start, so the rationalize
-        /// worker waits for both of them.
+        /// Both events are reset before the two scans start, so the rationalize worker waits for
+        /// both of them. They are reset rather than replaced, so a worker already waiting sees them
+        /// set.
         /// </summary>
         private void GetAllInBackground()
         {
             for (int k = 0; k < RemediationWaitFors.Count(); k++)
             {
-                RemediationWaitFors[k] = new ManualResetEvent(false);
+                RemediationWaitFors[k].Reset();
             }
 
             GetCgInBackground();
@@ -715,14 +720,14 @@ namespace AppV_DefConGroups
             // this function only gets Cgs, used when saving a file etc
             for (int k = 0; k < RemediationWaitFors.Count(); k++)
             {
-                RemediationWaitFors[k] = new ManualResetEvent(false);
+                RemediationWaitFors[k].Reset();
             }
 
             GetCgInBackground();
             // Only the connection-group files are rescanned here. The package list already loaded
             // stays valid, so its event is set at once and the rationalize step waits only for the
-            // group scan.
-            RemediationWaitFors[(int)WaitFors.Packages].Set();
+            // group scan. While the package scan still runs, its end sets the event.
+            if (!BGAll_BackgroundWorker.IsBusy) { RemediationWaitFors[(int)WaitFors.Packages].Set(); }
 
             RunBackground_Rationalize();
         }
@@ -856,9 +861,8 @@ namespace AppV_DefConGroups
             BackgroundWorker worker = sender as BackgroundWorker;
 
             // Blocks this worker thread until both the package scan and the connection-group scan
-            // have signalled. GetAllInBackground and GetCGsOnlyInBackground create fresh
-            // unsignalled events before each run, so the check below never reads a half-built
-            // list.
+            // have signalled. GetAllInBackground and GetCGsOnlyInBackground reset the same events
+            // before each run, so the check below never reads a half-built list.
             WaitHandle.WaitAll(RemediationWaitFors);
 
             double step = 1;
@@ -1284,12 +1288,12 @@ namespace AppV_DefConGroups
             }
         }
         /// <summary>
-        /// The file is written first. StartNew then clears the editor, and only the group list is
-        /// rescanned so the saved file appears in it.
+        /// The file is written first. Only once it is written does StartNew clear the editor, and
+        /// only the group list is rescanned so the saved file appears in it.
         /// </summary>
         private void BSave_Click(object sender, RoutedEventArgs e)
         {
-            SaveTheFile();
+            if (!SaveTheFile()) { return; }
 
             //Clean Up the UI
             StartNew();
@@ -1350,8 +1354,9 @@ namespace AppV_DefConGroups
             L_AvailList.ItemsSource = AvailableCollection;
             L_AvailList.Items.Refresh();
         }
-        private void SaveTheFile()
+        private bool SaveTheFile()
         {
+            bool retVal = false;
             try
             {
                 if (FileName.Text.Length > 0)
@@ -1368,6 +1373,7 @@ namespace AppV_DefConGroups
                             // again writes a different AppConnectionGroupId.
                             GroupGuid = NewGuidString();
                             WriteXML(R_UNC, FileName.Text, pValue, _CurrentCollection, GroupGuid);
+                            retVal = true;
                         }
                         catch (Exception exc)
                         {
@@ -1385,6 +1391,7 @@ namespace AppV_DefConGroups
                 }
             }
             catch { }
+            return retVal;
         }
         #endregion
 
