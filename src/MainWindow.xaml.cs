@@ -744,7 +744,7 @@ namespace AppV_DefConGroups
 
             NotReadyTB.Visibility = System.Windows.Visibility.Visible;
             ButtonAdd.IsEnabled = false;
-            ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)GreyBrush;
+            ((TextBlock)ButtonAdd.Content).Foreground = GreyBrush;
 
 
             BGAll_BackgroundWorker = new BackgroundWorker();
@@ -798,9 +798,9 @@ namespace AppV_DefConGroups
 
             NotReadyCgTB.Visibility = System.Windows.Visibility.Visible;
             ButtonEdit.IsEnabled = false;
-            ((TextBlock)ButtonEdit.Content).Foreground = (SolidColorBrush)GreyBrush;
+            ((TextBlock)ButtonEdit.Content).Foreground = GreyBrush;
             ButtonDelete.IsEnabled = false;
-            ((TextBlock)ButtonDelete.Content).Foreground = (SolidColorBrush)GreyBrush;
+            ((TextBlock)ButtonDelete.Content).Foreground = GreyBrush;
 
             BGCg_BackgroundWorker = new BackgroundWorker();
             BGCg_BackgroundWorker.WorkerSupportsCancellation = false;
@@ -951,9 +951,9 @@ namespace AppV_DefConGroups
             {
                 int index = (sender as ListBox).SelectedIndex;
                 ButtonEdit.IsEnabled = true;
-                ((TextBlock)ButtonEdit.Content).Foreground = (SolidColorBrush)BlackBrush;
+                ((TextBlock)ButtonEdit.Content).Foreground = BlackBrush;
                 ButtonDelete.IsEnabled = true;
-                ((TextBlock)ButtonDelete.Content).Foreground = (SolidColorBrush)BlackBrush;
+                ((TextBlock)ButtonDelete.Content).Foreground = BlackBrush;
             }
             catch
             {
@@ -981,9 +981,9 @@ namespace AppV_DefConGroups
                 }
 
                 ButtonEdit.IsEnabled = false;
-                ((TextBlock)ButtonEdit.Content).Foreground = (SolidColorBrush)GreyBrush;
+                ((TextBlock)ButtonEdit.Content).Foreground = GreyBrush;
                 ButtonDelete.IsEnabled = false;
-                ((TextBlock)ButtonDelete.Content).Foreground = (SolidColorBrush)GreyBrush;
+                ((TextBlock)ButtonDelete.Content).Foreground = GreyBrush;
 
                 PopulateThisCg(Item);
             }
@@ -1014,12 +1014,12 @@ namespace AppV_DefConGroups
                 if (_AvailableCollection[index].IsAvailable)
                 {
                     ButtonAdd.IsEnabled = true;
-                    ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)BlackBrush;
+                    ((TextBlock)ButtonAdd.Content).Foreground = BlackBrush;
                 }
                 else
                 {
                     ButtonAdd.IsEnabled = false;
-                    ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)GreyBrush;
+                    ((TextBlock)ButtonAdd.Content).Foreground = GreyBrush;
                 }
             }
             catch
@@ -1035,7 +1035,7 @@ namespace AppV_DefConGroups
                 if (Item.IsAvailable)
                 {
                     ButtonAdd.IsEnabled = false;
-                    ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)GreyBrush;
+                    ((TextBlock)ButtonAdd.Content).Foreground = GreyBrush;
 
                     Item.IsAvailable = false;
                     _AvailableCollection[L_AvailList.SelectedIndex].IsAvailable = false;
@@ -1229,7 +1229,7 @@ namespace AppV_DefConGroups
                     // The member's own entry (same package id and version id; the first entry of
                     // the package for a "*" member) is made addable again. Add is re-enabled only
                     // if that entry is the one currently selected.
-                    if (Item2.PackageId.Equals(Item1.PackageId) && (Item1.PackageVersionId.Equals("*") || Item2.PackageVersionId.Equals(Item1.PackageVersionId))) { Item2.IsAvailable = true; if (cnt == L_AvailList.SelectedIndex) { ButtonAdd.IsEnabled = true; ((TextBlock)ButtonAdd.Content).Foreground = (SolidColorBrush)BlackBrush; } break; }
+                    if (Item2.PackageId.Equals(Item1.PackageId) && (Item1.PackageVersionId.Equals("*") || Item2.PackageVersionId.Equals(Item1.PackageVersionId))) { Item2.IsAvailable = true; if (cnt == L_AvailList.SelectedIndex) { ButtonAdd.IsEnabled = true; ((TextBlock)ButtonAdd.Content).Foreground = BlackBrush; } break; }
                     cnt = cnt + 1;
                 }
                 _CurrentCollection = tempCollection;
