@@ -641,33 +641,25 @@ namespace AppV_DefConGroups
         /// </summary>
         private Microsoft.Win32.RegistryKey MakeRegKey(string skey)
         {
-            string temp1 = "";
-            string temp2 = "";
-            string temp3 = "";
-
             Microsoft.Win32.RegistryKey testKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(skey, true);
             if (testKey == null)
             {
                 // see if this is a 2 level
                 int k = skey.LastIndexOf(@"\");
-                temp1 = skey.Substring(0, k);
                 Microsoft.Win32.RegistryKey test2Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(skey.Substring(0, k), true);
 
                 if (test2Key == null)
                 {
                     // must be a 3
                     int j = skey.Substring(0, k - 1).LastIndexOf(@"\");
-                    temp2 = skey.Substring(0, j);
 
                     Microsoft.Win32.RegistryKey test3Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(skey.Substring(0, j), true);
 
                     if (test3Key == null) { return Microsoft.Win32.Registry.LocalMachine.CreateSubKey(skey); }
-                    temp3 = skey.Substring(j + 1, k - j - 1);
                     test2Key = test3Key.CreateSubKey(skey.Substring(j + 1, k - j - 1));
                     test3Key.Close();
                     if (test2Key != null)
                     {
-                        temp3 = skey.Substring(k + 1);
                         testKey = test2Key.CreateSubKey(skey.Substring(k + 1));
                         test2Key.Close();
                     }
@@ -678,8 +670,6 @@ namespace AppV_DefConGroups
                     test2Key.Close();
                 }
             }
-
-            temp3 = temp3 + temp1 + temp2;
 
             return testKey;
         }
