@@ -1155,17 +1155,15 @@ namespace AppV_DefConGroups
             try
             {
                 int index1 = L_CurrentList.SelectedIndex;
-                ObservableCollection<CurrentItem> tempCollection = _CurrentCollection;
 
                 // Swaps the selected member with the one above and also swaps their Order values,
                 // so Order keeps matching the list position.
-                CurrentItem Item1 = tempCollection[index1];
-                CurrentItem Item2 = tempCollection[index1 - 1];
+                CurrentItem Item1 = _CurrentCollection[index1];
+                CurrentItem Item2 = _CurrentCollection[index1 - 1];
                 Item1.Order = Item1.Order - 1;
                 Item2.Order = Item2.Order + 1;
-                tempCollection[index1 - 1] = Item1;
-                tempCollection[index1] = Item2;
-                _CurrentCollection = tempCollection;
+                _CurrentCollection[index1 - 1] = Item1;
+                _CurrentCollection[index1] = Item2;
 
                 L_CurrentList.ItemsSource = CurrentCollection;
                 L_CurrentList.Items.Refresh();
@@ -1181,17 +1179,15 @@ namespace AppV_DefConGroups
             try
             {
                 int index1 = L_CurrentList.SelectedIndex;
-                ObservableCollection<CurrentItem> tempCollection = _CurrentCollection;
 
                 // Mirror of the move up: the selected member and the one below swap both their
                 // positions and their Order values.
-                CurrentItem Item1 = tempCollection[index1];
-                CurrentItem Item2 = tempCollection[index1 + 1];
+                CurrentItem Item1 = _CurrentCollection[index1];
+                CurrentItem Item2 = _CurrentCollection[index1 + 1];
                 Item1.Order = Item1.Order + 1;
                 Item2.Order = Item2.Order - 1;
-                tempCollection[index1 + 1] = Item1;
-                tempCollection[index1] = Item2;
-                _CurrentCollection = tempCollection;
+                _CurrentCollection[index1 + 1] = Item1;
+                _CurrentCollection[index1] = Item2;
 
                 L_CurrentList.ItemsSource = CurrentCollection;
                 L_CurrentList.Items.Refresh();
@@ -1208,10 +1204,9 @@ namespace AppV_DefConGroups
             try
             {
                 int index1 = L_CurrentList.SelectedIndex;
-                ObservableCollection<CurrentItem> tempCollection = _CurrentCollection;
 
-                CurrentItem Item1 = tempCollection[index1];
-                tempCollection.RemoveAt(index1);
+                CurrentItem Item1 = _CurrentCollection[index1];
+                _CurrentCollection.RemoveAt(index1);
 
                 int cnt = 0;
                 foreach (AvailableItem Item2 in _AvailableCollection)
@@ -1222,7 +1217,6 @@ namespace AppV_DefConGroups
                     if (Item2.PackageId.Equals(Item1.PackageId) && (Item1.PackageVersionId.Equals("*") || Item2.PackageVersionId.Equals(Item1.PackageVersionId))) { Item2.IsAvailable = true; if (cnt == L_AvailList.SelectedIndex) { ButtonAdd.IsEnabled = true; ((TextBlock)ButtonAdd.Content).Foreground = BlackBrush; } break; }
                     cnt = cnt + 1;
                 }
-                _CurrentCollection = tempCollection;
 
                 L_CurrentList.ItemsSource = CurrentCollection;
                 L_CurrentList.Items.Refresh();
