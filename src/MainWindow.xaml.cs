@@ -180,8 +180,6 @@ namespace AppV_DefConGroups
         }
         private void RecursiveCheckAFolderCFG(DirectoryInfo di, ObservableCollection<CGFile> coll, BackgroundWorker worker, double curr, double max)
         {
-            int cnt = di.EnumerateFileSystemInfos("*." + MainWindow.R_EXT, System.IO.SearchOption.TopDirectoryOnly).Count();
-
             if (curr < max) { curr = curr + 1; }
             worker.ReportProgress((int)curr);
 
@@ -256,8 +254,6 @@ namespace AppV_DefConGroups
         }
         private void RecursiveCheckAFolderAppV(DirectoryInfo di, ObservableCollection<AvailableItem> coll, BackgroundWorker worker, double curr, double max)
         {
-            int cnt = di.EnumerateFileSystemInfos("*.AppV", System.IO.SearchOption.TopDirectoryOnly).Count();
-
             if (curr < max) { curr = curr + 1; }
             worker.ReportProgress((int)curr);
 
@@ -475,7 +471,6 @@ namespace AppV_DefConGroups
 
         public ImageSource ImageFromIconStream(Stream si)
         {
-            ImageSource fimg;
             try
             {
                 if (si != null)
@@ -496,8 +491,7 @@ namespace AppV_DefConGroups
                             x = i;
                         }
                     }
-                    fimg = decoder.Frames[x];
-                    return fimg;
+                    return decoder.Frames[x];
                 }
                 else { return null; }
             }
@@ -939,7 +933,6 @@ namespace AppV_DefConGroups
         {
             try
             {
-                int index = (sender as ListBox).SelectedIndex;
                 ButtonEdit.IsEnabled = true;
                 ((TextBlock)ButtonEdit.Content).Foreground = BlackBrush;
                 ButtonDelete.IsEnabled = true;
@@ -1077,7 +1070,6 @@ namespace AppV_DefConGroups
         }
         public AvailableItem FindThisPackageVersion(String PackageId, String PackageVersionId)
         {
-            AvailableItem Item = null;
             try
             {
                 foreach (AvailableItem x in _AvailableCollection)
@@ -1086,7 +1078,7 @@ namespace AppV_DefConGroups
                 }
             }
             catch { }
-            return Item;
+            return null;
         }
         /// <summary>
         /// Returns the entry with the highest version for this package id, or null when the id is
