@@ -14,19 +14,17 @@ namespace AppV_DefConGroups
 
             if (e.Args.Length > 0)
             {
-                int x = 0;
                 // A leading "-" or "/" switch means the file name is the next argument; a switch
                 // with nothing after it leaves no file to open.
-                if (e.Args[x].StartsWith("-") || e.Args[x].StartsWith("/"))
+                if (e.Args[0].StartsWith("-") || e.Args[0].StartsWith("/"))
                 {
                     if (e.Args.Length > 1)
                     {
-                        x = x + 1;
-                        OpenFileName = e.Args[x];
+                        OpenFileName = e.Args[1];
                     }
                 }
                 else
-                    OpenFileName = e.Args[x];
+                    OpenFileName = e.Args[0];
             }
 
             // Always assigned, so an empty string means no file was named on the command line.

@@ -36,7 +36,6 @@ namespace AppV_DefConGroups
 
         private bool ValidateInput()
         {
-            bool ok = true;
             if (UNCPATH.Text.Length == 0)
                 return false;
             // Accepts either a UNC path starting with two backslashes or a drive path containing
@@ -61,10 +60,9 @@ namespace AppV_DefConGroups
             }
             catch
             {
-                ok = false;
-                return ok;
+                return false;
             }
-            return ok;
+            return true;
         }
 
         private void Button_Click_Cancel(object sender, RoutedEventArgs e)
