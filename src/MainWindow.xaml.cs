@@ -722,7 +722,6 @@ namespace AppV_DefConGroups
             {
                 // A scan already running is not restarted; the call simply returns.
                 if (BGAll_BackgroundWorker.IsBusy) { return; }
-                BGAll_BackgroundWorker = new BackgroundWorker();
             }
             if (BGCg_BackgroundWorker == null) { BGCg_BackgroundWorker = new BackgroundWorker(); }
 
@@ -778,8 +777,6 @@ namespace AppV_DefConGroups
         }
         private void GetCgInBackground()
         {
-            BGCg_BackgroundWorker = new BackgroundWorker();
-
             NotReadyCgTB.Visibility = System.Windows.Visibility.Visible;
             ButtonEdit.IsEnabled = false;
             ((TextBlock)ButtonEdit.Content).Foreground = GreyBrush;
