@@ -44,7 +44,7 @@ namespace AppV_DefConGroups
         }
         enum WaitFors { Packages, Cgs };
 
-        private BackgroundWorker BGAll_BackgroundWorker;
+        private BackgroundWorker BGPkg_BackgroundWorker;
         private BackgroundWorker BGCg_BackgroundWorker;
         private BackgroundWorker BGRationalize_BackgroundWorker;
 
@@ -711,17 +711,17 @@ namespace AppV_DefConGroups
             // Only the connection-group files are rescanned here. The package list already loaded
             // stays valid, so its event is set at once and the rationalize step waits only for the
             // group scan. While the package scan still runs, its end sets the event.
-            if (!BGAll_BackgroundWorker.IsBusy) { RemediationWaitFors[(int)WaitFors.Packages].Set(); }
+            if (!BGPkg_BackgroundWorker.IsBusy) { RemediationWaitFors[(int)WaitFors.Packages].Set(); }
 
             RunBackground_Rationalize();
         }
         private void GetPkgInBackground()
         {
-            if (BGAll_BackgroundWorker == null) { BGAll_BackgroundWorker = new BackgroundWorker(); }
+            if (BGPkg_BackgroundWorker == null) { BGPkg_BackgroundWorker = new BackgroundWorker(); }
             else
             {
                 // A scan already running is not restarted; the call simply returns.
-                if (BGAll_BackgroundWorker.IsBusy) { return; }
+                if (BGPkg_BackgroundWorker.IsBusy) { return; }
             }
             if (BGCg_BackgroundWorker == null) { BGCg_BackgroundWorker = new BackgroundWorker(); }
 
@@ -730,16 +730,16 @@ namespace AppV_DefConGroups
             ((TextBlock)ButtonAdd.Content).Foreground = GreyBrush;
 
 
-            BGAll_BackgroundWorker = new BackgroundWorker();
-            BGAll_BackgroundWorker.WorkerSupportsCancellation = false;
-            BGAll_BackgroundWorker.WorkerReportsProgress = true;
-            BGAll_BackgroundWorker.DoWork += new DoWorkEventHandler(BGAll_DoWork);
-            BGAll_BackgroundWorker.ProgressChanged += new ProgressChangedEventHandler(BGAll_ProgressChanged);
-            BGAll_BackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BGAll_RunWorkerCompleted);
+            BGPkg_BackgroundWorker = new BackgroundWorker();
+            BGPkg_BackgroundWorker.WorkerSupportsCancellation = false;
+            BGPkg_BackgroundWorker.WorkerReportsProgress = true;
+            BGPkg_BackgroundWorker.DoWork += new DoWorkEventHandler(BGPkg_DoWork);
+            BGPkg_BackgroundWorker.ProgressChanged += new ProgressChangedEventHandler(BGPkg_ProgressChanged);
+            BGPkg_BackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BGPkg_RunWorkerCompleted);
 
-            BGAll_BackgroundWorker.RunWorkerAsync();
+            BGPkg_BackgroundWorker.RunWorkerAsync();
         }
-        private void BGAll_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        private void BGPkg_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
 
@@ -752,10 +752,10 @@ namespace AppV_DefConGroups
             GenerateAvailableList(T_AvailableCollection, R_UNC, worker, 0, 100);
             worker.ReportProgress(100);
         }
-        private void BGAll_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+        private void BGPkg_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
         }
-        private void BGAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void BGPkg_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The scan fills a separate collection on the worker thread. It is swapped in here on
             // the UI thread so the bound list is never changed from the background.
